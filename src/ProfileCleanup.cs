@@ -42,20 +42,21 @@ internal static class ProfileCleanup {
         }
     }
     private static bool Same(string a, string b) {
-        return string.Equals(Path.GetFullPath(a).TrimEnd('\\'),
-            Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        return string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar),
+            Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar),
+            StringComparison.OrdinalIgnoreCase);
     }
     private static bool Linked(string p) {
         return (File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0;
     }
     private static bool Overlaps(string a, string b) {
-        a = Path.GetFullPath(a).TrimEnd('\\');
-        b = Path.GetFullPath(b).TrimEnd('\\');
-        // Equal paths, or either one inside the other, overlap. Appending a backslash keeps C:\a\b
-        // from matching C:\a\bc.
+        a = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar);
+        b = Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar);
+        // Equal paths, or either one inside the other, overlap. Appending the separator keeps
+        // C:\a\b from matching C:\a\bc.
         return Same(a, b)
-            || a.StartsWith(b + "\\", StringComparison.OrdinalIgnoreCase)
-            || b.StartsWith(a + "\\", StringComparison.OrdinalIgnoreCase);
+            || a.StartsWith(b + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+            || b.StartsWith(a + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
     private static bool SafeParents(string p) {
         // Walks from the full path up to the drive root. Every existing ancestor must not be a
