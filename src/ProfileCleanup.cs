@@ -8,7 +8,7 @@ internal static class ProfileCleanup {
     private const uint ACCESS = 128U, SHARE = 7U, CREATE = 3U, FLAGS = 0x00200000U;
     private const uint ATTRS = 16U | 1024U;
     [DllImport("kernel32.dll", EntryPoint="CreateFileW", CharSet=CharSet.Unicode, SetLastError=true)]
-    private static extern Microsoft.Win32.SafeHandles.SafeFileHandle AttributesOnly(
+    private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile(
         string path, uint access, uint share, IntPtr security,
         uint creation, uint flags, IntPtr template);
     [DllImport("kernel32.dll", SetLastError=true)]
@@ -32,7 +32,7 @@ internal static class ProfileCleanup {
     /// and attributes. The handle is closed on return.
     /// </summary>
     private static bool SingleOwnedFile(string path) {
-        using (var file = AttributesOnly(path, ACCESS, SHARE,
+        using (var file = CreateFile(path, ACCESS, SHARE,
             IntPtr.Zero, CREATE, FLAGS, IntPtr.Zero)) {
             FileInfoNative info;
             // Accepts only a file with exactly one hard link and none of the ATTRS bits set. An
