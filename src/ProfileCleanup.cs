@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 internal static class ProfileCleanup {
     private const uint ACCESS = 128U, SHARE = 7U, CREATE = 3U, FLAGS = 0x00200000U;
-    private const uint ATTRS = 16U | 1024U;
+    private const uint ATTRS = (uint)(FileAttributes.Directory | FileAttributes.ReparsePoint);
     [DllImport("kernel32.dll", EntryPoint="CreateFileW", CharSet=CharSet.Unicode, SetLastError=true)]
     private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile(
         string path, uint access, uint share, IntPtr security,
